@@ -1,4 +1,3 @@
-using PelraNor.Model;
 using PelraNor.Topology;
 
 namespace PelraNor.Cluster;

@@ -134,7 +134,3 @@ public static class GraphPartitionPlacement
         return TryRequireLocalLeader(map, targetVertexId, raft);
     }
 }
-
-public sealed record GraphEdgePartitionPlacement(
-    GraphPartitionId SourcePartition,
-    GraphPartitionId TargetPartition);

@@ -1,0 +1,51 @@
+using System.Collections.Immutable;
+using PelraNor.Topology;
+using Robotico.Result;
+
+namespace PelraNor.Tests;
+
+/// <summary>Shared builders and result checks for the tests.</summary>
+internal static class TestSupport
+{
+    internal static ImmutableArray<GraphPartitionReplica> Replicas(params (uint Partition, string Node, bool Leader)[] replicas) =>
+        [.. replicas.Select(r => new GraphPartitionReplica(new GraphPartitionId(r.Partition), new GraphNodeId(r.Node), r.Leader))];
+
+    /// <summary>Two partitions on a, b and c; partition 0 led by a, partition 1 by b.</summary>
+    internal static GraphPartitionMap ThreeNodeMap(string localNodeId) =>
+        Ok(GraphPartitionMap.TryCreateFromReplicas(
+            Replicas((0, "a", true), (0, "b", false), (0, "c", false), (1, "b", true), (1, "c", false), (1, "a", false)),
+            localNodeId,
+            3));
+
+    internal static T Ok<T>(Result<T> result)
+    {
+        Assert.True(result.IsSuccess(out var value, out var error), error?.Message);
+        return value;
+    }
+
+    internal static void Ok(Result result)
+    {
+        Assert.False(result.IsError(out var error), error?.Message);
+    }
+
+    /// <summary>Asserts the result failed and returns its error code.</summary>
+    internal static string Fails<T>(Result<T> result)
+    {
+        Assert.False(result.IsSuccess(out _, out var error));
+        return error!.Code;
+    }
+
+    internal static string Fails(Result result)
+    {
+        Assert.True(result.IsError(out var error));
+        return error.Code;
+    }
+}
+
+/// <summary>A new folder under the system temp folder, deleted on dispose.</summary>
+internal sealed class TempFolder : IDisposable
+{
+    internal string Path { get; } = Directory.CreateTempSubdirectory("pelranor-").FullName;
+
+    public void Dispose() => Directory.Delete(Path, recursive: true);
+}
