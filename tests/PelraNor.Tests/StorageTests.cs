@@ -20,13 +20,13 @@ public class StorageTests
         Assert.Equal((prepare.PartitionId, prepare.CoordinatorNodeId, prepare.CoordinatorTxnId), (decoded.PartitionId, decoded.CoordinatorNodeId, decoded.CoordinatorTxnId));
         Assert.Equal(GraphWalPayloadKind.VertexPut, Assert.Single(decoded.Frames).Kind);
         Assert.Equal(new byte[] { 1, 2, 3 }, decoded.Frames[0].Payload);
-        Assert.Equal("MGR_RAFT_RPC", Fails(GraphTxnPrepareCodec.TryDecode(bytes.AsSpan(0, 10))));
+        Assert.Equal("MGR_RAFT_RPC", Fails(GraphTxnPrepareCodec.TryDecode(bytes.AsSpan(0, 10))).Code);
 
         var commit = new GraphTxnCommitRequest(Coordinator, 9);
         Assert.Equal(commit, Ok(GraphTxnCoordCodec.TryDecodeCommit(GraphTxnCoordCodec.EncodeCommit(commit))));
         var abort = new GraphTxnAbortRequest(Coordinator, 9);
         byte[] abortBytes = [.. GraphTxnCoordCodec.EncodeAbort(abort), 0];
-        Assert.Equal("MGR_RAFT_RPC", Fails(GraphTxnCoordCodec.TryDecodeAbort(abortBytes)));
+        Assert.Equal("MGR_RAFT_RPC", Fails(GraphTxnCoordCodec.TryDecodeAbort(abortBytes)).Code);
         Assert.Equal(abort, Ok(GraphTxnCoordCodec.TryDecodeAbort(abortBytes.AsSpan(0, abortBytes.Length - 1))));
     }
 
@@ -42,8 +42,8 @@ public class StorageTests
         Ok(store.TryPersistCommitDecided(3, [], []));
         Ok(store.TryPersistRemotesDone(2));
         Ok(store.TryForget(3));
-        Assert.Equal("MGR_TXN_COORD", Fails(store.TryPersistCommitDecided(1, [], [])));
-        Assert.Equal("MGR_TXN_COORD", Fails(store.TryForget(3)));
+        Assert.Equal("MGR_TXN_COORD", Fails(store.TryPersistCommitDecided(1, [], [])).Code);
+        Assert.Equal("MGR_TXN_COORD", Fails(store.TryForget(3)).Code);
 
         var reopened = Ok(GraphCoordinatorTxnStore.TryOpen(files, path)).CaptureActiveDecisions();
         Assert.Equal([1UL, 2UL], reopened.Select(d => d.CoordinatorTxnId));
@@ -63,6 +63,6 @@ public class StorageTests
         var bytes = File.ReadAllBytes(path);
         bytes[^1] ^= 0xFF;
         File.WriteAllBytes(path, bytes);
-        Assert.Equal("MGR_TXN_COORD", Fails(GraphCoordinatorTxnStore.TryOpen(files, path)));
+        Assert.Equal("MGR_TXN_COORD", Fails(GraphCoordinatorTxnStore.TryOpen(files, path)).Code);
     }
 }

@@ -1,6 +1,10 @@
 using System.Collections.Immutable;
+using LorrovexWire.IO;
+using PelraNor.Cluster;
+using PelraNor.Database;
 using PelraNor.Topology;
 using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace PelraNor.Tests;
 
@@ -28,19 +32,42 @@ internal static class TestSupport
         Assert.False(result.IsError(out var error), error?.Message);
     }
 
-    /// <summary>Asserts the result failed and returns its error code.</summary>
-    internal static string Fails<T>(Result<T> result)
+    /// <summary>Asserts the result failed and returns its error.</summary>
+    internal static IError Fails<T>(Result<T> result)
     {
         Assert.False(result.IsSuccess(out _, out var error));
-        return error!.Code;
+        return error;
     }
 
-    internal static string Fails(Result result)
+    internal static IError Fails(Result result)
     {
         Assert.True(result.IsError(out var error));
-        return error.Code;
+        return error;
+    }
+
+    /// <summary>
+    /// Nodes a, b and c of <see cref="ThreeNodeMap"/>, each a memory-only peer and a database
+    /// under <paramref name="root"/>, joined by a composite handler registered on the transport.
+    /// </summary>
+    internal static Dictionary<string, ClusterNode> InProcessCluster(GraphRaftInProcessTransport transport, string root)
+    {
+        var nodes = new Dictionary<string, ClusterNode>();
+        foreach (var id in new[] { "a", "b", "c" })
+        {
+            var map = ThreeNodeMap(id);
+            var peer = Ok(GraphRaftPeerRuntime.TryCreate(map));
+            var database = Ok(GraphDatabase.TryOpen(new LocalFileAccessPort(), Path.Combine(root, id), map, transport));
+            Ok(database.TryAttachPeer(peer));
+            var handler = new GraphCompositeRpcHandler(peer, database);
+            transport.Register(handler);
+            nodes[id] = new ClusterNode(peer, database, handler);
+        }
+
+        return nodes;
     }
 }
+
+internal sealed record ClusterNode(GraphRaftPeerRuntime Peer, GraphDatabase Database, GraphCompositeRpcHandler Handler);
 
 /// <summary>A new folder under the system temp folder, deleted on dispose.</summary>
 internal sealed class TempFolder : IDisposable
