@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Collections.Immutable;
 using LorrovexWire.IO;
 using PelraNor.Cluster;
@@ -11,6 +12,9 @@ namespace PelraNor.Tests;
 /// <summary>Shared builders and result checks for the tests.</summary>
 internal static class TestSupport
 {
+    internal static readonly GraphPartitionId P0 = new(0);
+    internal static readonly GraphPartitionId P1 = new(1);
+
     internal static ImmutableArray<GraphPartitionReplica> Replicas(params (uint Partition, string Node, bool Leader)[] replicas) =>
         [.. replicas.Select(r => new GraphPartitionReplica(new GraphPartitionId(r.Partition), new GraphNodeId(r.Node), r.Leader))];
 
@@ -44,6 +48,24 @@ internal static class TestSupport
         Assert.True(result.IsError(out var error));
         return error;
     }
+
+    /// <summary>A VertexPut payload: the vertex id (u64, little-endian), then the bytes.</summary>
+    internal static byte[] VertexFrame(ulong vertexId, params byte[] bytes)
+    {
+        var frame = new byte[8 + bytes.Length];
+        BinaryPrimitives.WriteUInt64LittleEndian(frame, vertexId);
+        bytes.CopyTo(frame, 8);
+        return frame;
+    }
+
+    /// <summary>Memory-only peers a, b and c of <see cref="ThreeNodeMap"/>, registered on the transport.</summary>
+    internal static Dictionary<string, GraphRaftPeerRuntime> RaftPeers(GraphRaftInProcessTransport transport) =>
+        new[] { "a", "b", "c" }.ToDictionary(id => id, id =>
+        {
+            var peer = Ok(GraphRaftPeerRuntime.TryCreate(ThreeNodeMap(id)));
+            transport.Register(peer);
+            return peer;
+        });
 
     /// <summary>
     /// Nodes a, b and c of <see cref="ThreeNodeMap"/>, each a memory-only peer and a database

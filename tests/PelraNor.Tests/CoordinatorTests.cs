@@ -1,0 +1,38 @@
+using System.Collections.Immutable;
+using PelraNor.Cluster;
+using PelraNor.Topology;
+using static PelraNor.Tests.TestSupport;
+
+namespace PelraNor.Tests;
+
+public class CoordinatorTests
+{
+    private static readonly ImmutableArray<GraphPartitionId> Both = [P0, P1];
+
+    [Fact]
+    public void Classify_TellsEveryMode()
+    {
+        var map = ThreeNodeMap("a");
+        var ledHere = Ok(GraphPartitionMap.TryCreateFromReplicas(Replicas((0, "a", true), (1, "a", true)), "a", 1));
+        Assert.Equal(GraphTxnCoordMode.Empty, GraphCrossPartitionTxnCoordinator.Classify(map, null, []));
+        Assert.Equal(GraphTxnCoordMode.SinglePartition, GraphCrossPartitionTxnCoordinator.Classify(map, null, [P0]));
+        Assert.Equal(GraphTxnCoordMode.CoLocatedCrossPartition, GraphCrossPartitionTxnCoordinator.Classify(ledHere, null, Both));
+        Assert.Equal(GraphTxnCoordMode.DistributedDeferred, GraphCrossPartitionTxnCoordinator.Classify(map, null, Both));
+        Assert.Equal(GraphTxnCoordMode.Distributed, GraphCrossPartitionTxnCoordinator.Classify(map, null, Both, true));
+    }
+
+    [Fact]
+    public void Prepare_RefusesDistributedModesAndIsIdempotentOncePrepared()
+    {
+        var map = ThreeNodeMap("a");
+        var phase = GraphTxnCoordPhase.Open;
+        Assert.Equal("MGR_TXN_COORD", Fails(GraphCrossPartitionTxnCoordinator.TryPrepare(map, null, Both, ref phase)).Code);
+        Assert.Equal("MGR_TXN_COORD", Fails(GraphCrossPartitionTxnCoordinator.TryPrepare(map, null, Both, ref phase, true)).Code);
+        Assert.Equal("MGR_TXN_COORD", Fails(GraphCrossPartitionTxnCoordinator.TryRequirePrepared(phase)).Code);
+
+        Ok(GraphCrossPartitionTxnCoordinator.TryPrepare(map, null, [P0], ref phase));
+        Assert.Equal(GraphTxnCoordPhase.Prepared, phase);
+        Ok(GraphCrossPartitionTxnCoordinator.TryPrepare(map, null, Both, ref phase));
+        Ok(GraphCrossPartitionTxnCoordinator.TryRequirePrepared(phase));
+    }
+}
