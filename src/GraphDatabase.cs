@@ -6,6 +6,7 @@ using PelraNor.Storage;
 using PelraNor.Topology;
 using PelraNor.Wal;
 using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace PelraNor.Database;
 
@@ -428,9 +429,9 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
         return Result.Success();
     }
 
-    private static Robotico.Result.Errors.IError NoOpenTxn() =>
+    private static IError NoOpenTxn() =>
         GraphErrors.Txn("No open transaction. Call TryBeginTxn first.");
 
-    private static Robotico.Result.Errors.IError UnknownTxn(ulong coordinatorTxnId) =>
+    private static IError UnknownTxn(ulong coordinatorTxnId) =>
         GraphErrors.Txn($"No prepared transaction {coordinatorTxnId} on this node.");
 }
