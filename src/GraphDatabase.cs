@@ -87,7 +87,7 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
                     return database._lastCommittedTxnId;
                 }
             },
-            (txnId, frames) => database.TryApplyLocal(frames, [], () => database._lastCommittedTxnId = txnId),
+            (txnId, frames) => database.ApplyLocal(frames, [], () => database._lastCommittedTxnId = txnId),
             txnId => database._nextTxnId = Math.Max(database._nextTxnId, txnId + 1));
         if (recovered.IsError(out var recoverError))
         {
@@ -200,7 +200,7 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
             () => [.. localFrames.Select(frame => (frame.Kind, frame.Frame))],
             TryValidate,
             _ => TryDualWrite(localFrames),
-            (txnId, frames, records) => TryApplyLocal(frames, records, () => _lastCommittedTxnId = txnId),
+            (txnId, frames, records) => ApplyLocal(frames, records, () => _lastCommittedTxnId = txnId),
             out var clearOpenTxn);
         if (clearOpenTxn)
         {
@@ -290,14 +290,12 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
             return Result.Success(new GraphTxnCommitResponse(false, dualError.Code));
         }
 
-        var applied = TryApplyLocal(pending.Frames, records, () =>
+        ApplyLocal(pending.Frames, records, () =>
         {
             _pending.Remove(key);
             _committed.Add(key);
         });
-        return Result.Success(applied.IsError(out var applyError)
-            ? new GraphTxnCommitResponse(false, applyError.Code)
-            : new GraphTxnCommitResponse(true));
+        return Result.Success(new GraphTxnCommitResponse(true));
     }
 
     public Result<GraphTxnAbortResponse> TryHandleTxnAbort(GraphTxnAbortRequest request)
@@ -327,11 +325,13 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
                 return Result.Error(decodeError);
             }
 
-            var applied = TryApplyLocal(frames, [(partitionId, entry.Index)], () => { });
-            if (applied.IsError(out var applyError))
+            var valid = TryValidate(frames);
+            if (valid.IsError(out var validateError))
             {
-                return Result.Error(applyError);
+                return Result.Error(validateError);
             }
+
+            ApplyLocal(frames, [(partitionId, entry.Index)], () => { });
         }
 
         return Result.Success();
@@ -396,24 +396,18 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
     }
 
     /// <summary>
-    /// Writes the VertexPut frames into the vertex table and runs <paramref name="record"/> under
-    /// the same lock, then marks the Raft records applied on the peer.
+    /// Writes the VertexPut frames, validated before they get here, into the vertex table and runs
+    /// <paramref name="record"/> under the same lock, then marks the Raft records applied on the
+    /// peer. Always succeeds; it returns a Result for the commit and recovery callbacks.
     /// </summary>
-    private Result TryApplyLocal(
+    private Result ApplyLocal(
         IEnumerable<(GraphWalPayloadKind Kind, byte[] Payload)> frames,
         ImmutableArray<(GraphPartitionId Partition, ulong RaftLogIndex)> records,
         Action record)
     {
-        var puts = frames.ToList();
-        var valid = TryValidate(puts);
-        if (valid.IsError(out var error))
-        {
-            return Result.Error(error);
-        }
-
         lock (_gate)
         {
-            foreach (var (_, payload) in puts)
+            foreach (var (_, payload) in frames)
             {
                 _vertices[BinaryPrimitives.ReadUInt64LittleEndian(payload)] = payload[8..];
             }

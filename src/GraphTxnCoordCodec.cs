@@ -110,7 +110,7 @@ public static class GraphTxnCoordCodec
 
     internal static IError Truncated() => GraphErrors.RaftRpc("Txn RPC payload truncated.");
 
-    internal static IError Trailing() => GraphErrors.RaftRpc("Txn RPC payload has trailing bytes.");
+    private static IError Trailing() => GraphErrors.RaftRpc("Txn RPC payload has trailing bytes.");
 
     private static byte[] Encode(GraphNodeId coordinatorNodeId, ulong coordinatorTxnId)
     {
