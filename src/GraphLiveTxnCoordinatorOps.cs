@@ -103,11 +103,13 @@ internal static class GraphLiveTxnCoordinatorOps
             if (vLocal.IsError(out var veLocal))
             {
                 // Local validation failed after remotes voted yes, so release their prepared
-                // state; without a transport there is no way to reach them.
+                // state and reopen the transaction, so a retry prepares the remotes again; without
+                // a transport there is no way to reach them.
                 if (transport is not null)
                 {
                     GraphClusterTxnRemoteOps.AbortPreparedRemotes(transport, partitionMap.LocalNodeId, openTxn.TxnId, openTxn.PreparedRemoteLeaders);
                     openTxn.PreparedRemoteLeaders.Clear();
+                    openTxn.Phase = GraphTxnCoordPhase.Open;
                 }
 
                 return Result.Error(veLocal!);

@@ -1,6 +1,10 @@
 using System.Collections.Immutable;
+using LorrovexWire.IO;
 using PelraNor.Cluster;
+using PelraNor.Storage;
 using PelraNor.Topology;
+using PelraNor.Wal;
+using Robotico.Result;
 using static PelraNor.Tests.TestSupport;
 
 namespace PelraNor.Tests;
@@ -34,5 +38,29 @@ public class CoordinatorTests
         Assert.Equal(GraphTxnCoordPhase.Prepared, phase);
         Ok(GraphCrossPartitionTxnCoordinator.TryPrepare(map, null, Both, ref phase));
         Ok(GraphCrossPartitionTxnCoordinator.TryRequirePrepared(phase));
+    }
+
+    [Fact]
+    public void LocalValidationFailingAtCommit_AbortsTheRemotesAndReopensTheTxn()
+    {
+        using var folder = new TempFolder();
+        var transport = new GraphRaftInProcessTransport();
+        var nodes = InProcessCluster(transport, folder.Path);
+        var map = ThreeNodeMap("a");
+        var store = Ok(GraphCoordinatorTxnStore.TryOpen(new LocalFileAccessPort(), Path.Combine(folder.Path, "coordinator.mishtxn")));
+        var openTxn = new GraphLiveOpenTxn(1);
+        openTxn.Participants.Add(P0);
+        openTxn.Participants.Add(P1);
+        Result Prepare() => GraphLiveTxnCoordinatorOps.TryPrepare(
+            openTxn, map, null, transport, () => Result.Success(), _ => [(GraphWalPayloadKind.VertexPut, VertexFrame(1, 2))]);
+
+        Ok(Prepare());
+        Fails(GraphLiveTxnCoordinatorOps.TryCommit(
+            1, openTxn, map, transport, store, () => [], _ => Result.Error(GraphErrors.Txn("Invalid frame.")),
+            _ => throw new InvalidOperationException(), (_, _, _) => throw new InvalidOperationException(), out _));
+        Assert.False(Ok(nodes["b"].Database.TryHandleTxnAbort(new GraphTxnAbortRequest(new GraphNodeId("a"), 1))).Aborted);
+
+        Ok(Prepare());
+        Assert.Equal([new GraphNodeId("b")], openTxn.PreparedRemoteLeaders);
     }
 }
