@@ -574,9 +574,16 @@ public sealed class GraphRaftLog
             }
 
             // An append-only file cannot drop its tail in place, so the whole log is rewritten
-            // from memory.
+            // from memory. A failed rewrite puts the tail back, so memory matches the file.
+            var tail = _commands.GetRange(keep, _commands.Count - keep);
             _commands.RemoveRange(keep, _commands.Count - keep);
-            return RewriteUnlocked();
+            var rewrite = RewriteUnlocked();
+            if (rewrite.IsError(out _))
+            {
+                _commands.AddRange(tail);
+            }
+
+            return rewrite;
         }
     }
 

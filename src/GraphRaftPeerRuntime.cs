@@ -306,6 +306,7 @@ public sealed partial class GraphRaftPeerRuntime : IGraphRaftRpcHandler
             return Result.Success();
         }
 
+        var tail = log.GetRange(keep, log.Count - keep);
         log.RemoveRange(keep, log.Count - keep);
 
         if (_store is null)
@@ -313,8 +314,15 @@ public sealed partial class GraphRaftPeerRuntime : IGraphRaftRpcHandler
             return Result.Success();
         }
 
-        // Memory is trimmed before the store. If the store call fails, memory is already shorter.
-        return _store.TruncateCommandsAfter(partitionId, keepThroughIndex);
+        // Memory is trimmed before the store. If the store call fails, the tail is put back, so
+        // memory and store hold the same entries.
+        var truncate = _store.TruncateCommandsAfter(partitionId, keepThroughIndex);
+        if (truncate.IsError(out _))
+        {
+            log.AddRange(tail);
+        }
+
+        return truncate;
     }
 
     private static bool MatchesPrevLog(

@@ -87,4 +87,48 @@ public class DurableLogTests : IDisposable
         Assert.Equal([(1UL, 1UL), (2UL, 2UL)], reopened.CaptureCommands().Select(entry => (entry.Term, entry.Index)));
         Assert.Equal(hardState, reopened.LatestHardState);
     }
+
+    [Fact]
+    public void FailedTruncation_KeepsTheTailInThePeerAndTheFile()
+    {
+        var files = new FailingRewrites();
+        var peer = Ok(GraphRaftPeerRuntime.TryCreate(ThreeNodeMap("b"), files, _folder.Path));
+        Ok(peer.TryHandleAppendEntries(new GraphRaftAppendEntriesRequest(P0, 1, new GraphNodeId("a"), 0, 0, [new(1, 1, [1]), new(1, 2, [2]), new(1, 3, [3])], 0)));
+        var conflicting = new GraphRaftAppendEntriesRequest(P0, 2, new GraphNodeId("c"), 1, 1, [new GraphRaftLogEntry(2, 2, [9])], 0);
+
+        files.FailRewrites = true;
+        Assert.Equal("MGR_RAFT_LOG", Fails(peer.TryHandleAppendEntries(conflicting)).Code);
+        Assert.Equal(3, peer.CaptureCommands(P0).Length);
+        Assert.Equal(3, Ok(peer.DurableStore!.TryCaptureCommands(P0)).Length);
+
+        files.FailRewrites = false;
+        Ok(peer.TryHandleAppendEntries(conflicting));
+        Assert.Equal([(1UL, 1UL), (2UL, 2UL)], OpenLog().CaptureCommands().Select(entry => (entry.Term, entry.Index)));
+    }
+
+    /// <summary>Local files whose atomic rewrites fail while <see cref="FailRewrites"/> is set.</summary>
+    private sealed class FailingRewrites : IFileAccessPort
+    {
+        private readonly LocalFileAccessPort _local = new();
+
+        internal bool FailRewrites { get; set; }
+
+        public bool FileExists(string path) => _local.FileExists(path);
+
+        public long GetFileLengthBytes(string path) => _local.GetFileLengthBytes(path);
+
+        public byte[] ReadAllBytes(string path) => _local.ReadAllBytes(path);
+
+        public void AppendAllBytes(string path, byte[] bytes) => _local.AppendAllBytes(path, bytes);
+
+        public void WriteAllBytesAtomic(string path, byte[] bytes)
+        {
+            if (FailRewrites)
+            {
+                throw new IOException("The disk is full.");
+            }
+
+            _local.WriteAllBytesAtomic(path, bytes);
+        }
+    }
 }
