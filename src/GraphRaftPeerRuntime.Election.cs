@@ -71,9 +71,9 @@ public sealed partial class GraphRaftPeerRuntime
                             ErrorSeverity.Error));
                 }
 
-                // The majority counts only live replicas, not the full replica set. For example, 5
-                // live replicas need 3 votes, 4 live need 3, and 1 live needs 1.
-                var majority = (liveReplicaNodeIds.Count / 2) + 1;
+                // The majority counts the full replica set, not only live replicas, so marking
+                // replicas unavailable never shrinks it. For example, 5 replicas need 3 votes.
+                var majority = (replicas.Length / 2) + 1;
                 var newTerm = current.Term + 1UL;
                 var (lastLogIndex, lastLogTerm) = peer.ResolveLastLogUnlocked(partitionId);
 

@@ -73,8 +73,8 @@ public sealed partial class GraphRaftPeerRuntime
                 }
             }
 
-            // Majority over live replicas only. For example, 3 live replicas need 2 acks.
-            var majority = (liveReplicaNodeIds.Count / 2) + 1;
+            // Majority over the full replica set, live or not. For example, 3 replicas need 2 acks.
+            var majority = (replicas.Length / 2) + 1;
             // The leader's own copy counts as the first ack.
             var acks = 1;
 

@@ -83,6 +83,13 @@ public class RaftPeerTests
     }
 
     [Fact]
+    public void Quorum_CountsTheReplicasMarkedUnavailable()
+    {
+        Assert.Contains("Campaign failed", Fails(_peers["c"].TryCampaign(P0, _transport, new HashSet<GraphNodeId> { A, B })).Message);
+        Assert.Contains("majority", Fails(_peers["a"].TryAppendAndReplicate(P0, [1], _transport, new HashSet<GraphNodeId> { B, C })).Message);
+    }
+
+    [Fact]
     public void ConflictingEntry_TruncatesTheFollowersLog()
     {
         Ok(_peers["a"].TryAppendAndReplicate(P0, [1], _transport));
