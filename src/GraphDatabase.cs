@@ -389,6 +389,9 @@ public sealed class GraphDatabase : IGraphTxnRpcParticipant, IGraphRaftCommandAp
                 return Result.Error<ImmutableArray<(GraphPartitionId, ulong)>>(appendError);
             }
 
+            // The append sent the commit index from before this entry; a heartbeat carries the
+            // new one, so followers apply the entry.
+            _ = peer.TryBroadcastHeartbeat(partition.Key, transport);
             records.Add((partition.Key, index));
         }
 

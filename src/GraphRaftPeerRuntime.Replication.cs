@@ -79,7 +79,7 @@ public sealed partial class GraphRaftPeerRuntime
             var acks = 1;
 
             // The previous position is the log tail before this entry. The leader commit sent is
-            // the new entry's own index.
+            // the commit index before this entry, which is not committed until a majority acks.
             var request = new GraphRaftAppendEntriesRequest(
                 partitionId,
                 current.Term,
@@ -87,7 +87,7 @@ public sealed partial class GraphRaftPeerRuntime
                 lastLogIndex,
                 lastLogTerm,
                 ImmutableArray.Create(entry),
-                entry.Index);
+                peer._commitIndex.GetValueOrDefault(partitionId.Value));
 
             foreach (var replica in replicas)
             {

@@ -60,6 +60,9 @@ public class RaftPeerTests
     public void AppendAndReplicate_ReachesFollowersAndCommits()
     {
         Assert.Equal(1UL, Ok(_peers["a"].TryAppendAndReplicate(P0, [7], _transport)));
+        // The append went out before a majority acked, so followers commit it on the next heartbeat.
+        Assert.Equal(0UL, _peers["b"].GetCommitIndex(P0));
+        Ok(_peers["a"].TryBroadcastHeartbeat(P0, _transport));
         foreach (var follower in new[] { "b", "c" })
         {
             Assert.Equal(new byte[] { 7 }, Assert.Single(_peers[follower].CaptureCommands(P0)).Command);
