@@ -97,6 +97,13 @@ public sealed partial class GraphRaftPeerRuntime
                 }
 
                 var rpc = transport.TryAppendEntries(replica.NodeId, request);
+                // A follower lacking the previous entry is sent the whole log from the start once;
+                // the entries it already holds are skipped.
+                if (rpc.IsSuccess(out var rejected, out _) && !rejected.Success && rejected.Term <= current.Term)
+                {
+                    rpc = transport.TryAppendEntries(replica.NodeId, request with { PrevLogIndex = 0, PrevLogTerm = 0, Entries = [.. peer.CommandsFor(partitionId)] });
+                }
+
                 // An unreachable follower simply does not ack.
                 if (!rpc.IsSuccess(out var response, out _))
                 {

@@ -93,6 +93,16 @@ public class RaftPeerTests
     }
 
     [Fact]
+    public void FollowerThatMissedAnAppend_IsSentTheWholeLogWithTheNext()
+    {
+        _transport.Unregister(C);
+        Ok(_peers["a"].TryAppendAndReplicate(P0, [1], _transport));
+        _transport.Register(_peers["c"]);
+        Ok(_peers["a"].TryAppendAndReplicate(P0, [2], _transport));
+        Assert.Equal([1UL, 2UL], _peers["c"].CaptureCommands(P0).Select(entry => entry.Index));
+    }
+
+    [Fact]
     public void ConflictingEntry_TruncatesTheFollowersLog()
     {
         Ok(_peers["a"].TryAppendAndReplicate(P0, [1], _transport));
