@@ -265,16 +265,8 @@ public sealed partial class GraphRaftPeerRuntime
                     return Result.Success(new GraphRaftAppendEntriesResponse(current.Term, false, 0));
                 }
 
-                var log = peer.CommandsFor(request.PartitionId);
-                // A mismatch is rejected before adopting the request's term or leader. The
-                // response echoes the request term with match 0.
-                if (!MatchesPrevLog(log, request.PrevLogIndex, request.PrevLogTerm))
-                {
-                    return Result.Success(new GraphRaftAppendEntriesResponse(request.Term, false, 0));
-                }
-
-                // An accepted request makes this node a follower in the request term, with the
-                // sender's id as leader.
+                // A request that is not stale makes this node a follower in the request term, with
+                // the sender's id as leader.
                 var working = new GraphPartitionRaftState(
                     request.PartitionId,
                     request.Term,
@@ -291,6 +283,14 @@ public sealed partial class GraphRaftPeerRuntime
                 }
 
                 peer._state = peer._state.WithPartition(working);
+
+                var log = peer.CommandsFor(request.PartitionId);
+                // A mismatch is rejected after adopting the request's term and leader. The
+                // response echoes the request term with match 0.
+                if (!MatchesPrevLog(log, request.PrevLogIndex, request.PrevLogTerm))
+                {
+                    return Result.Success(new GraphRaftAppendEntriesResponse(request.Term, false, 0));
+                }
 
                 if (!request.Entries.IsDefaultOrEmpty)
                 {
