@@ -363,7 +363,7 @@ public sealed class GraphRaftLog
             // written, and the first frame will get index 1.
             if (!files.FileExists(path) || files.GetFileLengthBytes(path) == 0)
             {
-                var header = new byte[16];
+                var header = new byte[GraphRaftLogFormatConstants.FileHeaderByteLength];
                 GraphRaftLogFrameMarshaller.WriteFileHeader(header);
                 files.WriteAllBytesAtomic(path, header);
                 return Result.Success(
@@ -378,7 +378,7 @@ public sealed class GraphRaftLog
             }
 
             // Frames start after the 16-byte file header.
-            var offset = 16;
+            var offset = GraphRaftLogFormatConstants.FileHeaderByteLength;
             ulong expectedIndex = 1;
             GraphPartitionRaftState? latestHardState = null;
             var commands = new List<GraphRaftLogEntry>();
@@ -590,7 +590,7 @@ public sealed class GraphRaftLog
     private Result AppendFrameUnlocked(GraphRaftLogEntryKind kind, ReadOnlySpan<byte> payload)
     {
         // Each frame is 24 bytes of framing plus the payload.
-        var frame = new byte[24 + payload.Length];
+        var frame = new byte[GraphRaftLogFormatConstants.FrameHeaderByteLength + payload.Length];
         var frameIndex = _nextFrameIndex;
         GraphRaftLogFrameMarshaller.WriteFrame(frame, frameIndex, kind, payload);
         _files.AppendAllBytes(_path, frame);
@@ -609,14 +609,14 @@ public sealed class GraphRaftLog
         try
         {
             using var stream = new MemoryStream();
-            var header = new byte[16];
+            var header = new byte[GraphRaftLogFormatConstants.FileHeaderByteLength];
             GraphRaftLogFrameMarshaller.WriteFileHeader(header);
             stream.Write(header);
             ulong index = 1;
             if (_latestHardState is not null)
             {
                 var payload = GraphRaftLogFrameMarshaller.EncodeHardStatePayload(_latestHardState);
-                var frame = new byte[24 + payload.Length];
+                var frame = new byte[GraphRaftLogFormatConstants.FrameHeaderByteLength + payload.Length];
                 GraphRaftLogFrameMarshaller.WriteFrame(frame, index, GraphRaftLogEntryKind.HardState, payload);
                 stream.Write(frame);
                 index++;
@@ -625,7 +625,7 @@ public sealed class GraphRaftLog
             foreach (var entry in _commands)
             {
                 var payload = GraphRaftLogFrameMarshaller.EncodeCommandPayload(entry);
-                var frame = new byte[24 + payload.Length];
+                var frame = new byte[GraphRaftLogFormatConstants.FrameHeaderByteLength + payload.Length];
                 GraphRaftLogFrameMarshaller.WriteFrame(frame, index, GraphRaftLogEntryKind.Command, payload);
                 stream.Write(frame);
                 index++;

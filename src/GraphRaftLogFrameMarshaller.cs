@@ -13,21 +13,21 @@ internal static class GraphRaftLogFrameMarshaller
 {
     public static void WriteFileHeader(Span<byte> destination)
     {
-        if (destination.Length < 16)
+        if (destination.Length < GraphRaftLogFormatConstants.FileHeaderByteLength)
         {
             throw new ArgumentException("Destination too small for raft log header.", nameof(destination));
         }
 
         // Bytes 12..15 are not written below, so clearing them keeps the reserved part of the
         // header at zero.
-        destination[..16].Clear();
+        destination[..GraphRaftLogFormatConstants.FileHeaderByteLength].Clear();
         "MISHRAFT"u8.CopyTo(destination);
-        BinaryPrimitives.WriteUInt32LittleEndian(destination[8..], 2u);
+        BinaryPrimitives.WriteUInt32LittleEndian(destination[8..], GraphRaftLogFormatConstants.CurrentFormatRevision);
     }
 
     public static Result TryValidateFileHeader(ReadOnlySpan<byte> source)
     {
-        if (source.Length < 16)
+        if (source.Length < GraphRaftLogFormatConstants.FileHeaderByteLength)
         {
             return Result.Error(GraphErrors.RaftLog("Raft log too small for header."));
         }
@@ -40,7 +40,7 @@ internal static class GraphRaftLogFrameMarshaller
         var revision = BinaryPrimitives.ReadUInt32LittleEndian(source[8..]);
         // Files with revision 1 and revision 2 are both accepted. WriteFileHeader only ever stamps
         // revision 2.
-        if (revision is not (1u or 2u))
+        if (revision is not (GraphRaftLogFormatConstants.LegacyFormatRevision or GraphRaftLogFormatConstants.CurrentFormatRevision))
         {
             return Result.Error(GraphErrors.RaftLog($"Unsupported raft log format_revision {revision}."));
         }
@@ -212,14 +212,14 @@ internal static class GraphRaftLogFrameMarshaller
         GraphRaftLogEntryKind kind,
         ReadOnlySpan<byte> payload)
     {
-        if (destination.Length < 24 + payload.Length)
+        if (destination.Length < GraphRaftLogFormatConstants.FrameHeaderByteLength + payload.Length)
         {
             throw new ArgumentException("Destination too small for raft frame.", nameof(destination));
         }
 
         // Each frame starts with this 4-byte marker, followed by index (8), kind (2), reserved
         // (2), CRC32 (4) and payload length (4), which makes a 24-byte header.
-        BinaryPrimitives.WriteUInt32LittleEndian(destination, 0x54464152u);
+        BinaryPrimitives.WriteUInt32LittleEndian(destination, GraphRaftLogFormatConstants.FrameMarkerLe);
         BinaryPrimitives.WriteUInt64LittleEndian(destination[4..], index);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[12..], (ushort)kind);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[14..], 0);
@@ -227,8 +227,8 @@ internal static class GraphRaftLogFrameMarshaller
         var crc = LorrovexIeeeCrc32.Compute(payload);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[16..], crc);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[20..], (uint)payload.Length);
-        payload.CopyTo(destination[24..]);
-        return 24 + payload.Length;
+        payload.CopyTo(destination[GraphRaftLogFormatConstants.FrameHeaderByteLength..]);
+        return GraphRaftLogFormatConstants.FrameHeaderByteLength + payload.Length;
     }
 
     public static Result<(ulong Index, GraphRaftLogEntryKind Kind, byte[] Payload)> TryReadFrame(
@@ -236,13 +236,13 @@ internal static class GraphRaftLogFrameMarshaller
         out int consumed)
     {
         consumed = 0;
-        if (source.Length < 24)
+        if (source.Length < GraphRaftLogFormatConstants.FrameHeaderByteLength)
         {
             return Result.Error<(ulong, GraphRaftLogEntryKind, byte[])>(GraphErrors.RaftLog("Raft log frame truncated."));
         }
 
         var marker = BinaryPrimitives.ReadUInt32LittleEndian(source);
-        if (marker != 0x54464152u)
+        if (marker != GraphRaftLogFormatConstants.FrameMarkerLe)
         {
             return Result.Error<(ulong, GraphRaftLogEntryKind, byte[])>(GraphErrors.RaftLog("Invalid raft log frame marker."));
         }
@@ -258,13 +258,13 @@ internal static class GraphRaftLogFrameMarshaller
             return Result.Error<(ulong, GraphRaftLogEntryKind, byte[])>(GraphErrors.RaftLog("Raft log payload too large."));
         }
 
-        var total = 24 + checked((int)payloadLength);
+        var total = GraphRaftLogFormatConstants.FrameHeaderByteLength + checked((int)payloadLength);
         if (source.Length < total)
         {
             return Result.Error<(ulong, GraphRaftLogEntryKind, byte[])>(GraphErrors.RaftLog("Raft log frame payload truncated."));
         }
 
-        var payloadSpan = source.Slice(24, checked((int)payloadLength));
+        var payloadSpan = source.Slice(GraphRaftLogFormatConstants.FrameHeaderByteLength, checked((int)payloadLength));
         // The CRC covers only the payload. Header fields such as index and kind are protected only
         // by the marker and the kind check.
         if (LorrovexIeeeCrc32.Compute(payloadSpan) != crc)

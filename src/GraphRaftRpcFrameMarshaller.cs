@@ -15,9 +15,9 @@ internal static class GraphRaftRpcFrameMarshaller
     /// 1 MiB cap, enforced on both write and read so neither side allocates for an oversized length
     /// field.
     /// </summary>
-    private const int MaxPayloadBytes = 1048576;
-    private const int HeaderBytes = 24;
-    private const uint FrameMarker = 0x4350524D;
+    private const int MaxPayloadBytes = GraphRaftRpcFormatConstants.MaxPayloadByteLength;
+    private const int HeaderBytes = GraphRaftRpcFormatConstants.FrameHeaderByteLength;
+    private const uint FrameMarker = GraphRaftRpcFormatConstants.FrameMarkerLe;
 
     public static int WriteFrame(
         Span<byte> destination,

@@ -218,7 +218,7 @@ internal static class GraphRaftTcpStreamIo
     internal static Result WriteFrame(NetworkStream stream, ulong sequence, GraphRaftRpcMessageKind kind, ReadOnlySpan<byte> payload)
     {
         // The 24-byte frame header precedes the payload.
-        var buffer = new byte[24 + payload.Length];
+        var buffer = new byte[GraphRaftRpcFormatConstants.FrameHeaderByteLength + payload.Length];
         var written = GraphRaftRpcFrameMarshaller.WriteFrame(buffer, sequence, kind, payload);
         try
         {
@@ -238,7 +238,7 @@ internal static class GraphRaftTcpStreamIo
 
     internal static Result<(ulong Sequence, GraphRaftRpcMessageKind Kind, byte[] Payload)> TryReadFrame(NetworkStream stream)
     {
-        var header = new byte[24];
+        var header = new byte[GraphRaftRpcFormatConstants.FrameHeaderByteLength];
         var readHeader = TryReadExact(stream, header);
         if (readHeader.IsError(out var err1))
         {
@@ -248,16 +248,16 @@ internal static class GraphRaftTcpStreamIo
         // Header bytes 20–23 carry the declared payload length; it is checked against the 1 MiB
         // cap before any body buffer is allocated.
         var declared = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(20));
-        if (declared > 1_048_576u)
+        if (declared > GraphRaftRpcFormatConstants.MaxPayloadByteLength)
         {
             return Result.Error<(ulong, GraphRaftRpcMessageKind, byte[])>(GraphErrors.RaftRpc("Raft RPC payload too large."));
         }
 
-        var frameBuffer = new byte[24 + declared];
+        var frameBuffer = new byte[GraphRaftRpcFormatConstants.FrameHeaderByteLength + declared];
         Array.Copy(header, frameBuffer, header.Length);
         if (declared > 0)
         {
-            var readBody = TryReadExact(stream, frameBuffer.AsSpan(24, (int)declared));
+            var readBody = TryReadExact(stream, frameBuffer.AsSpan(GraphRaftRpcFormatConstants.FrameHeaderByteLength, (int)declared));
             if (readBody.IsError(out var err2))
             {
                 return Result.Error<(ulong, GraphRaftRpcMessageKind, byte[])>(err2);
