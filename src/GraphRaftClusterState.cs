@@ -56,7 +56,7 @@ public sealed class GraphRaftClusterState
         ImmutableDictionary<uint, GraphPartitionRaftState>.Builder builder =
             ImmutableDictionary.CreateBuilder<uint, GraphPartitionRaftState>();
 
-        for (uint p = 0; p < (uint)topology.PartitionCount; p++)
+        for (uint p = 0; p < topology.PartitionCount; p++)
         {
             GraphPartitionId partitionId = new(p);
             Result<GraphNodeId> leaderResult = topology.TryGetLeader(partitionId);

@@ -4,7 +4,7 @@ namespace PelraNor.Cluster;
 public static class GraphRaftRpcFormatConstants
 {
     /// <summary>ASCII <c>MRPC</c> interpreted as little-endian UINT32.</summary>
-    public const uint FrameMarkerLe = unchecked((uint)0x4350524D);
+    public const uint FrameMarkerLe = 0x4350524D;
 
     /// <summary>
     /// Every frame starts with a 24-byte header, so a read needs at least this many bytes before
