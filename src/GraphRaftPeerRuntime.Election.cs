@@ -1,7 +1,6 @@
 using PelraNor.Topology;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using ErrorCreator = Robotico.Result.Errors.SimpleError;
 
 namespace PelraNor.Cluster;
 
@@ -45,7 +44,7 @@ public sealed partial class GraphRaftPeerRuntime
                 if (unavailable.Contains(peer.LocalNodeId))
                 {
                     return Result.Error(
-                        new ErrorCreator(
+                        new SimpleError(
                             "Local node is marked unavailable; cannot campaign.",
                             "MGR_RAFT",
                             ErrorSeverity.Error));
@@ -65,7 +64,7 @@ public sealed partial class GraphRaftPeerRuntime
                 if (liveReplicaNodeIds.Count == 0)
                 {
                     return Result.Error(
-                        new ErrorCreator(
+                        new SimpleError(
                             "No live replicas for campaign.",
                             "MGR_RAFT",
                             ErrorSeverity.Error));
@@ -140,7 +139,7 @@ public sealed partial class GraphRaftPeerRuntime
 
                         peer._state = peer._state.WithPartition(stepDown);
                         return Result.Error(
-                            new ErrorCreator(
+                            new SimpleError(
                                 $"Campaign aborted; discovered higher term {vote.Term}.",
                                 "MGR_RAFT",
                                 ErrorSeverity.Error));
@@ -170,7 +169,7 @@ public sealed partial class GraphRaftPeerRuntime
 
                     peer._state = peer._state.WithPartition(followerState);
                     return Result.Error(
-                        new ErrorCreator(
+                        new SimpleError(
                             $"Campaign failed: {votes}/{liveReplicaNodeIds.Count} votes (need {majority}).",
                             "MGR_RAFT",
                             ErrorSeverity.Error));

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using PelraNor.Topology;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using ErrorCreator = Robotico.Result.Errors.SimpleError;
 
 namespace PelraNor.Cluster;
 
@@ -36,7 +35,7 @@ public sealed partial class GraphRaftPeerRuntime
             if (!current.IsLocalLeader)
             {
                 return Result.Error<ulong>(
-                    new ErrorCreator(
+                    new SimpleError(
                         "Only the leader may append Raft commands.",
                         "MGR_RAFT",
                         ErrorSeverity.Error));
@@ -129,7 +128,7 @@ public sealed partial class GraphRaftPeerRuntime
 
                     peer._state = peer._state.WithPartition(stepDown);
                     return Result.Error<ulong>(
-                        new ErrorCreator(
+                        new SimpleError(
                             $"Stepped down while replicating; higher term {response.Term}.",
                             "MGR_RAFT",
                             ErrorSeverity.Error));
@@ -146,7 +145,7 @@ public sealed partial class GraphRaftPeerRuntime
             if (acks < majority)
             {
                 return Result.Error<ulong>(
-                    new ErrorCreator(
+                    new SimpleError(
                         $"Command replication failed majority: {acks}/{liveReplicaNodeIds.Count}.",
                         "MGR_RAFT",
                         ErrorSeverity.Error));
@@ -173,7 +172,7 @@ public sealed partial class GraphRaftPeerRuntime
         if (!current.IsLocalLeader)
         {
             return Result.Error(
-                new ErrorCreator(
+                new SimpleError(
                     "Only the leader may broadcast heartbeats.",
                     "MGR_RAFT",
                     ErrorSeverity.Error));
@@ -234,7 +233,7 @@ public sealed partial class GraphRaftPeerRuntime
 
                 peer._state = peer._state.WithPartition(stepDown);
                 return Result.Error(
-                    new ErrorCreator(
+                    new SimpleError(
                         $"Stepped down after heartbeat; higher term {response.Term}.",
                         "MGR_RAFT",
                         ErrorSeverity.Error));

@@ -4,7 +4,6 @@ using PelraNor.Topology;
 using LorrovexWire.IO;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using ErrorCreator = Robotico.Result.Errors.SimpleError;
 
 namespace PelraNor.Cluster;
 
@@ -271,7 +270,7 @@ public sealed partial class GraphRaftPeerRuntime : IGraphRaftRpcHandler
             if (entry.Index != (ulong)log.Count + 1UL)
             {
                 return Result.Error(
-                    new ErrorCreator(
+                    new SimpleError(
                         $"Raft AppendEntries index mismatch: expected {log.Count + 1}, got {entry.Index}.",
                         "MGR_RAFT",
                         ErrorSeverity.Error));
