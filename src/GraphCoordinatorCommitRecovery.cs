@@ -41,11 +41,11 @@ internal static class GraphCoordinatorCommitRecovery
                     localNodeId,
                     decision.CoordinatorTxnId,
                     decision.RemoteLeaders);
-                if (remotesCommit.IsError(out var err))
-                    return Result.Error(err!);
+                if (remotesCommit.IsError(out var remotesCommitError))
+                    return Result.Error(remotesCommitError!);
                 var remotesDone = store.TryPersistRemotesDone(decision.CoordinatorTxnId);
-                if (remotesDone.IsError(out var err2))
-                    return Result.Error(err2!);
+                if (remotesDone.IsError(out var remotesDoneError))
+                    return Result.Error(remotesDoneError!);
                 // Falls through into the local step in the same pass, matching the phase just
                 // persisted.
                 kind = GraphCoordinatorTxnEntryKind.RemotesCommittedAwaitingLocal;
@@ -60,14 +60,14 @@ internal static class GraphCoordinatorCommitRecovery
                     && decision.LocalFrames.Length > 0)
                 {
                     var local = applyLocal(decision.CoordinatorTxnId, decision.LocalFrames);
-                    if (local.IsError(out var err3))
-                        return Result.Error(err3!);
+                    if (local.IsError(out var localError))
+                        return Result.Error(localError!);
                     advanceNextTxnId(decision.CoordinatorTxnId);
                 }
 
                 var forget = store.TryForget(decision.CoordinatorTxnId);
-                if (forget.IsError(out var err4))
-                    return Result.Error(err4!);
+                if (forget.IsError(out var forgetError))
+                    return Result.Error(forgetError!);
             }
         }
 

@@ -75,8 +75,8 @@ internal sealed class GraphLiveClusterCoordinator
         var durable = GraphRaftDurableStore.TryOpenOrBootstrap(files, durableLogRoot, partitionMap);
         if (durable.IsSuccess(out var opened, out var openError))
         {
-            _raftStore = opened.Item1;
-            _raft = opened.Item2;
+            _raftStore = opened.Store;
+            _raft = opened.State;
             return Result.Success();
         }
 

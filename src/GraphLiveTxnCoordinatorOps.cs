@@ -59,10 +59,10 @@ internal static class GraphLiveTxnCoordinatorOps
         // The local coordinator advances a copy of the phase; it is written back only on success,
         // so a failed prepare leaves the open transaction's phase unchanged.
         var phase = openTxn.Phase;
-        var rc = GraphCrossPartitionTxnCoordinator.TryPrepare(partitionMap, raft, participants, ref phase, false);
-        if (rc.IsError(out var ce))
+        var prepareResult = GraphCrossPartitionTxnCoordinator.TryPrepare(partitionMap, raft, participants, ref phase, false);
+        if (prepareResult.IsError(out var prepareError))
         {
-            return Result.Error(ce!);
+            return Result.Error(prepareError!);
         }
 
         openTxn.Phase = phase;
@@ -99,8 +99,8 @@ internal static class GraphLiveTxnCoordinatorOps
         // are told to commit.
         if (openTxn.PreparedRemoteLeaders.Count > 0)
         {
-            var vLocal = validateLocal(localFrames);
-            if (vLocal.IsError(out var veLocal))
+            var validation = validateLocal(localFrames);
+            if (validation.IsError(out var validationError))
             {
                 // Local validation failed after remotes voted yes, so release their prepared
                 // state and reopen the transaction, so a retry prepares the remotes again; without
@@ -112,29 +112,29 @@ internal static class GraphLiveTxnCoordinatorOps
                     openTxn.Phase = GraphTxnCoordPhase.Open;
                 }
 
-                return Result.Error(veLocal!);
+                return Result.Error(validationError!);
             }
 
             // Persisting the decision before any remote commit means a crash after this point can
             // still finish the commit from the coordinator store.
             var persistDecided = coordinatorStore.TryPersistCommitDecided(txnId, openTxn.PreparedRemoteLeaders, localFrames);
-            if (persistDecided.IsError(out var pe0))
+            if (persistDecided.IsError(out var persistDecidedError))
             {
-                return Result.Error(pe0!);
+                return Result.Error(persistDecidedError!);
             }
 
             var remoteCommit = GraphClusterTxnRemoteOps.TryCommitRemoteLeaders(transport, partitionMap.LocalNodeId, txnId, openTxn.PreparedRemoteLeaders);
-            if (remoteCommit.IsError(out var reRemote))
+            if (remoteCommit.IsError(out var remoteCommitError))
             {
-                return Result.Error(reRemote!);
+                return Result.Error(remoteCommitError!);
             }
 
             // Marks remote commits finished so recovery does not resend them; local dual-write and
             // apply follow only after this.
             var remotesDone = coordinatorStore.TryPersistRemotesDone(txnId);
-            if (remotesDone.IsError(out var redRd))
+            if (remotesDone.IsError(out var remotesDoneError))
             {
-                return Result.Error(redRd!);
+                return Result.Error(remotesDoneError!);
             }
 
             var dual = dualWriteRaft(txnId);
@@ -144,17 +144,17 @@ internal static class GraphLiveTxnCoordinatorOps
             }
 
             var applied = applyLocal(txnId, localFrames, dualRecords);
-            if (applied.IsError(out var appErr))
+            if (applied.IsError(out var applyError))
             {
-                return Result.Error(appErr!);
+                return Result.Error(applyError!);
             }
 
             // The coordinator record is dropped last, only once local apply has succeeded; a
             // failure earlier leaves it for recovery.
             var forgot = coordinatorStore.TryForget(txnId);
-            if (forgot.IsError(out var eFog))
+            if (forgot.IsError(out var forgetError))
             {
-                return Result.Error(eFog!);
+                return Result.Error(forgetError!);
             }
 
             clearOpenTxn = true;
@@ -169,19 +169,19 @@ internal static class GraphLiveTxnCoordinatorOps
             () => Result.Success(),
             () =>
             {
-                var dw = dualWriteRaft(txnId);
-                if (!dw.IsSuccess(out var recs, out var de))
+                var dualWrite = dualWriteRaft(txnId);
+                if (!dualWrite.IsSuccess(out var records, out var dualWriteError))
                 {
-                    return Result.Error(de!);
+                    return Result.Error(dualWriteError!);
                 }
 
-                localDualWrites = recs;
+                localDualWrites = records;
                 return Result.Success();
             },
             () => applyLocal(txnId, localFrames, localDualWrites));
-        if (pipeline.IsError(out var pe))
+        if (pipeline.IsError(out var pipelineError))
         {
-            return Result.Error(pe!);
+            return Result.Error(pipelineError!);
         }
 
         clearOpenTxn = true;

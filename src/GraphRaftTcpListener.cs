@@ -240,9 +240,9 @@ internal static class GraphRaftTcpStreamIo
     {
         var header = new byte[GraphRaftRpcFormatConstants.FrameHeaderByteLength];
         var readHeader = TryReadExact(stream, header);
-        if (readHeader.IsError(out var err1))
+        if (readHeader.IsError(out var headerError))
         {
-            return Result.Error<(ulong, GraphRaftRpcMessageKind, byte[])>(err1);
+            return Result.Error<(ulong, GraphRaftRpcMessageKind, byte[])>(headerError);
         }
 
         // Header bytes 20–23 carry the declared payload length; it is checked against the 1 MiB
@@ -258,9 +258,9 @@ internal static class GraphRaftTcpStreamIo
         if (declared > 0)
         {
             var readBody = TryReadExact(stream, frameBuffer.AsSpan(GraphRaftRpcFormatConstants.FrameHeaderByteLength, (int)declared));
-            if (readBody.IsError(out var err2))
+            if (readBody.IsError(out var bodyError))
             {
-                return Result.Error<(ulong, GraphRaftRpcMessageKind, byte[])>(err2);
+                return Result.Error<(ulong, GraphRaftRpcMessageKind, byte[])>(bodyError);
             }
         }
 

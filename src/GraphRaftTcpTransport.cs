@@ -216,13 +216,13 @@ public sealed class GraphRaftTcpTransport : IGraphRaftRpcTransport
 
             // The peer can answer with a frame of another kind, such as a reply meant for a
             // different request; accepting it would hand the wrong payload to the decoder.
-            if (frame.Item2 != expectedResponseKind)
+            if (frame.Kind != expectedResponseKind)
             {
                 return Result.Error<byte[]>(GraphErrors.RaftRpc(
-                    $"Raft TCP unexpected response kind {(ushort)frame.Item2}."));
+                    $"Raft TCP unexpected response kind {(ushort)frame.Kind}."));
             }
 
-            return Result.Success<byte[]>(frame.Item3);
+            return Result.Success<byte[]>(frame.Payload);
         }
         catch (SocketException ex)
         {
