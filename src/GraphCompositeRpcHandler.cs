@@ -6,7 +6,7 @@ using PelraNor.Topology;
 namespace PelraNor.Cluster;
 
 /// <summary>
-/// Hosts Raft RPCs and transaction participant RPCs on one listener (ADR 0061).
+/// Hosts Raft RPCs and transaction participant RPCs on one listener.
 /// </summary>
 public sealed class GraphCompositeRpcHandler : IGraphRaftRpcHandler
 {

@@ -8,7 +8,7 @@ using PelraNor.Wal;
 namespace PelraNor.Cluster;
 
 /// <summary>
-/// Cluster orchestration for transactions spanning multiple graph partitions (ADR 0055 / 0061).
+/// Cluster orchestration for transactions spanning multiple graph partitions.
 /// </summary>
 public static class GraphCrossPartitionTxnCoordinator
 {

@@ -6,7 +6,7 @@ using PelraNor.Wal;
 namespace PelraNor.Cluster;
 
 /// <summary>
-/// In-memory open transaction for the embedded database API (ADR 0058 cross-partition spike).
+/// In-memory open transaction for the embedded database API.
 /// </summary>
 internal sealed class GraphLiveOpenTxn
 {

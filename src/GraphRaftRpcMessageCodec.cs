@@ -8,10 +8,10 @@ using Robotico.Result.Errors;
 namespace PelraNor.Cluster;
 
 /// <summary>
-/// Payload codecs for Raft RPC requests and responses (AMP §4.2.3). Framing is in
+/// Payload codecs for Raft RPC requests and responses. Framing is in
 /// <c>GraphRaftRpcFrameMarshaller</c>; this layer only lays out the per-type fields.
 /// All multibyte values are little-endian. Node ids are UTF-8 with a UInt16 length
-/// prefix. Integer fields are fixed-width on purpose (MVP simplicity).
+/// prefix. Integer fields are fixed-width on purpose.
 /// </summary>
 internal static class GraphRaftRpcMessageCodec
 {

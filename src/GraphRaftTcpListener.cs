@@ -6,8 +6,8 @@ using Robotico.Result;
 namespace PelraNor.Cluster;
 
 /// <summary>
-/// Accepts framed Raft RPC requests over TCP: one request and one response per connection
-/// (AMP §4.2.3 MVP). Dispatches to the hosted node's <see cref="IGraphRaftRpcHandler"/>.
+/// Accepts framed Raft RPC requests over TCP: one request and one response per connection.
+/// Dispatches to the hosted node's <see cref="IGraphRaftRpcHandler"/>.
 /// </summary>
 public sealed class GraphRaftTcpListener : IDisposable
 {
